@@ -12,7 +12,9 @@ public sealed class DatabaseService
     private const string ConnectionString =
         "Host=db.example;Port=5432;Database=dbwork;Username=app_user;Password=<DB_PASSWORD>;Search Path=app_user;Include Error Detail=true";
 
-    private readonly NpgsqlDataSource _dataSource = NpgsqlDataSource.Create(ConnectionString);
+    // TRANSPORT_DB_CONNECTION, when set, replaces the built-in connection string.
+    private readonly NpgsqlDataSource _dataSource =
+        NpgsqlDataSource.Create(Environment.GetEnvironmentVariable("TRANSPORT_DB_CONNECTION") ?? ConnectionString);
 
     /// <summary>
     /// Returns null both for an unknown login and for a wrong password, so a caller cannot tell the
