@@ -33,16 +33,24 @@ public static class AppUnderTest
         Entry(page, "Пароль").Text = password;
         Press(page, "Войти");
         await WaitForTextAsync(page, "Водители: ");
+        await WaitUntilAsync(() => Views(page).OfType<CollectionView>().Any(), "the drivers list");
         return page;
     }
 
-    public static async Task<Page> OpenSectionAsync(string section, string title)
+    /// <summary>Logs in as the administrator and opens a section once the first one is built.</summary>
+    public static async Task<Page> OpenSectionAsync(string section)
     {
         var page = await LogInAsync("admin", "admin123");
+        await WaitForFormAsync(page);
         Press(page, section);
-        await WaitForTextAsync(page, title + ": ");
+        await WaitForFormAsync(page);
         return page;
     }
+
+    /// <summary>The form, or the filter of flight information, is the last part of a section built.</summary>
+    public static Task WaitForFormAsync(Page page) =>
+        WaitUntilAsync(() => Views(page).OfType<Button>().Any(button => button.Text is "Удалить" or "Все рейсы") &&
+                             Views(page).OfType<CollectionView>().Any(), "the section's form");
 
     public static IEnumerable<Element> Views(Element element) =>
         new[] { element }.Concat(((IVisualTreeElement)element).GetVisualChildren().OfType<Element>().SelectMany(Views));
@@ -70,16 +78,38 @@ public static class AppUnderTest
     public static void Press(Page page, string text) =>
         ((IButtonController)Views(page).OfType<Button>().Single(button => button.Text == text)).SendClicked();
 
-    /// <summary>The handlers go on on pool threads: waits for a visible label that starts so.</summary>
-    public static async Task WaitForTextAsync(Page page, string startsWith)
+    /// <summary>
+    /// The handlers go on on pool threads: waits until the condition holds, counting a page caught
+    /// mid-change as not yet.
+    /// </summary>
+    public static async Task WaitUntilAsync(Func<bool> condition, string what)
     {
         for (var waited = 0; waited < 200; waited++)
         {
-            if (Texts(page).Any(text => text.StartsWith(startsWith))) return;
+            try
+            {
+                if (condition()) return;
+            }
+            catch (InvalidOperationException)
+            {
+            }
+
             await Task.Delay(50);
         }
 
-        throw new TimeoutException($"No text starting with \"{startsWith}\" in: {string.Join(" | ", Texts(page))}");
+        throw new TimeoutException($"Not seen: {what}");
+    }
+
+    public static Task WaitForTextAsync(Page page, string startsWith) =>
+        WaitUntilAsync(() => Texts(page).Any(text => text.StartsWith(startsWith)), startsWith);
+
+    /// <summary>Presses a button of a section and waits for the section to be built anew.</summary>
+    public static async Task PressAndReloadAsync(Page page, string text)
+    {
+        var before = List(page);
+        Press(page, text);
+        await WaitUntilAsync(() => Views(page).OfType<CollectionView>().Single() != before, "reload after " + text);
+        await WaitForFormAsync(page);
     }
 
     /// <summary>Presses a button that is expected to write nothing, then gives a wrong write time to land.</summary>
