@@ -577,9 +577,9 @@ namespace TransportMauiApp
                 {
                     selected = e.CurrentSelection.FirstOrDefault() as TransportFlight;
                     if (selected == null) return;
-                    // The "hh" format shows only the hours part, 0–23. A 1.02:00:00 duration
-                    // appears as 02:00:00, and saving that text back stores 2 hours.
-                    durationEntry.Text = selected.Duration.ToString(@"hh\:mm\:ss");
+                    // The constant format "c" keeps the days, e.g. 1.02:00:00, and TimeSpan.TryParse
+                    // reads it back, so saving the text unchanged stores the same duration.
+                    durationEntry.Text = selected.Duration.ToString("c");
                     transportPicker.SelectedItem = _transports.FirstOrDefault(transport => transport.TransportId == selected.TransportId);
                     routePicker.SelectedItem = _routes.FirstOrDefault(route => route.RouteId == selected.RouteId);
                 };

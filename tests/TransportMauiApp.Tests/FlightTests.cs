@@ -12,19 +12,21 @@ public class FlightTests
     }
 
     [Fact]
-    public async Task AddSaveAndDelete()
+    public async Task AddSaveAndDeleteKeepingADurationOfDays()
     {
         var page = await OpenSectionAsync("Рейсы");
-        Entry(page, "Длительность HH:mm:ss").Text = "01:30:00";
+        Entry(page, "Длительность HH:mm:ss").Text = "1.02:00:00";
         Pick(page, "Транспорт", "1:");
         Pick(page, "Маршрут", "1:");
         await PressAndReloadAsync(page, "Добавить");
-        Assert.Equal(["1: 01:30:00, ПАЗ А123ВС, Москва — Тверь"], Rows(page));
+        Assert.Equal(["1: 1.02:00:00, ПАЗ А123ВС, Москва — Тверь"], Rows(page));
 
         Select(page, 0);
+        Assert.Equal("1.02:00:00", Entry(page, "Длительность HH:mm:ss").Text);
         Pick(page, "Транспорт", "2:");
         await PressAndReloadAsync(page, "Сохранить");
-        Assert.Equal(["1: 01:30:00, ЛиАЗ В456ОР, Москва — Тверь"], Rows(page));
+        Assert.Equal(["1: 1.02:00:00, ЛиАЗ В456ОР, Москва — Тверь"], Rows(page));
+        Assert.Equal(TimeSpan.FromHours(26), Sql("select duration from transport_flight"));
 
         Select(page, 0);
         await PressAndReloadAsync(page, "Удалить");

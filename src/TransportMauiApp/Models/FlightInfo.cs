@@ -11,8 +11,7 @@ public sealed class FlightInfo
 
     public override string ToString()
     {
-        // Colons must be escaped in TimeSpan custom formats. hh shows only the hours within a day,
-        // so 1.02:30:00 prints 02:30:00.
-        return $"{FlightId}: {RouteName}, {Duration:hh\\:mm\\:ss}, {Model} {LicensePlateNumber}, {DriverFio}";
+        // The constant format "c" keeps the days: 02:30:00 under a day, 1.02:30:00 past one.
+        return $"{FlightId}: {RouteName}, {Duration:c}, {Model} {LicensePlateNumber}, {DriverFio}";
     }
 }

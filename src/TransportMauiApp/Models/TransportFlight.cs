@@ -12,6 +12,6 @@ public sealed class TransportFlight
     public override string ToString()
     {
         // This uses the same duration format as FlightInfo. Unset names print as empty segments.
-        return $"{FlightId}: {Duration:hh\\:mm\\:ss}, {TransportName}, {RouteName}";
+        return $"{FlightId}: {Duration:c}, {TransportName}, {RouteName}";
     }
 }
