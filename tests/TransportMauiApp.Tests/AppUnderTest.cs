@@ -11,7 +11,7 @@ namespace TransportMauiApp.Tests;
 /// </summary>
 public static class AppUnderTest
 {
-    public const string LocalConnection =
+    private const string LocalConnection =
         "Host=127.0.0.1;Port=5432;Database=dbwork;Username=app_user;Password=app_user;Search Path=app_user";
 
     public static string Connection { get; } =
@@ -29,12 +29,17 @@ public static class AppUnderTest
     public static async Task<Page> LogInAsync(string login, string password)
     {
         var page = Start();
-        Entry(page, "Логин").Text = login;
-        Entry(page, "Пароль").Text = password;
-        Press(page, "Войти");
+        Submit(page, login, password);
         await WaitForTextAsync(page, "Водители: ");
         await WaitUntilAsync(() => Views(page).OfType<CollectionView>().Any(), "the drivers list");
         return page;
+    }
+
+    public static void Submit(Page page, string login, string password)
+    {
+        Entry(page, "Логин").Text = login;
+        Entry(page, "Пароль").Text = password;
+        Press(page, "Войти");
     }
 
     /// <summary>Logs in as the administrator and opens a section once the first one is built.</summary>
@@ -108,7 +113,7 @@ public static class AppUnderTest
     {
         var before = List(page);
         Press(page, text);
-        await WaitUntilAsync(() => Views(page).OfType<CollectionView>().Single() != before, "reload after " + text);
+        await WaitUntilAsync(() => List(page) != before, "reload after " + text);
         await WaitForFormAsync(page);
     }
 
@@ -119,11 +124,13 @@ public static class AppUnderTest
         await Task.Delay(500);
     }
 
-    public static object? Sql(string sql)
+    /// <summary>Runs SQL on the test's own connection; values go in as $1, $2 and so on.</summary>
+    public static object? Sql(string sql, params object[] values)
     {
         using var connection = new NpgsqlConnection(Connection);
         connection.Open();
         using var command = new NpgsqlCommand(sql, connection);
+        foreach (var value in values) command.Parameters.Add(new NpgsqlParameter { Value = value });
         return command.ExecuteScalar();
     }
 

@@ -32,9 +32,7 @@ public class LoginTests
     public async Task WrongPasswordShowsTheMessageAndNoWorkspace()
     {
         var page = Start();
-        Entry(page, "Логин").Text = "admin";
-        Entry(page, "Пароль").Text = "admin124";
-        Press(page, "Войти");
+        Submit(page, "admin", "admin124");
 
         await WaitForTextAsync(page, "Неверный логин или пароль.");
         Assert.DoesNotContain(Texts(page), text => text.StartsWith("Пользователь:"));
@@ -47,9 +45,7 @@ public class LoginTests
         try
         {
             var page = Start();
-            Entry(page, "Логин").Text = "plain";
-            Entry(page, "Пароль").Text = "secret";
-            Press(page, "Войти");
+            Submit(page, "plain", "secret");
 
             await WaitForTextAsync(page, "Неверный логин или пароль.");
         }
@@ -63,9 +59,7 @@ public class LoginTests
     public async Task UnreachableDatabaseShowsTheConnectionError()
     {
         var page = Start("Host=127.0.0.1;Port=1;Database=dbwork;Username=app_user;Password=app_user;Timeout=3");
-        Entry(page, "Логин").Text = "admin";
-        Entry(page, "Пароль").Text = "admin123";
-        Press(page, "Войти");
+        Submit(page, "admin", "admin123");
 
         await WaitForTextAsync(page, "Ошибка подключения: ");
     }
@@ -78,9 +72,7 @@ public class LoginTests
         Press(page, "Выйти");
         Assert.Contains("Авторизация", Texts(page));
 
-        Entry(page, "Логин").Text = "manager";
-        Entry(page, "Пароль").Text = "manager123";
-        Press(page, "Войти");
+        Submit(page, "manager", "manager123");
         await WaitForTextAsync(page, "Водители: 0 записей");
 
         Assert.Contains("Пользователь: manager | Роль: Менеджер | Режим: только чтение", Texts(page));

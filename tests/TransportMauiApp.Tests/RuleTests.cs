@@ -15,7 +15,7 @@ public class RuleTests
     [InlineData(21, "Водители: 21 запись")]
     public async Task SectionTitleTakesTheRecordWordOfItsCount(int count, string title)
     {
-        Sql($"insert into driver (name, surname, patronimic) select 'Иван', 'Петров', 'Сергеевич' from generate_series(1, {count})");
+        Sql("insert into driver (name, surname, patronimic) select 'Иван', 'Петров', 'Сергеевич' from generate_series(1, $1)", count);
         var page = await LogInAsync("manager", "manager123");
 
         Assert.Contains(title, Texts(page));
