@@ -12,6 +12,7 @@ public class LoginTests
         var page = Start();
 
         Assert.IsType<MainPage>(page);
+        Assert.True(Application.Current!.Resources.TryGetValue("Primary", out _));
         Assert.Equal("Учет транспорта", page.Title);
         Assert.Contains("Авторизация", Texts(page));
         Assert.NotNull(Entry(page, "Логин"));
