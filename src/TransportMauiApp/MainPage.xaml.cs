@@ -16,6 +16,12 @@ namespace TransportMauiApp
         private List<TransportFlight> _flights = new();
 
         /// <summary>
+        /// Counts section loads. A load that a newer one has followed while it awaited the database
+        /// adds nothing, so only the section clicked last is shown.
+        /// </summary>
+        private int _sectionLoad;
+
+        /// <summary>
         /// Only an administrator session can edit. With no session this is false, so everything is
         /// read-only until login succeeds.
         /// </summary>
@@ -281,6 +287,7 @@ namespace TransportMauiApp
             // selection replace the old ones, so the form always starts empty after add, save or
             // delete.
             _content.Children.Clear();
+            var load = ++_sectionLoad;
             await RunSafelyAsync(async () =>
             {
                 _drivers = (await _database.GetDriversAsync()).ToList();
@@ -306,6 +313,7 @@ namespace TransportMauiApp
                     patronimicEntry.Text = selected.Patronimic;
                 };
 
+                if (load != _sectionLoad) return;
                 _content.Children.Add(CreateSectionTitle("Водители", recordsCount));
                 _content.Children.Add(list);
 
@@ -373,6 +381,7 @@ namespace TransportMauiApp
         private async Task LoadTransportsSectionAsync()
         {
             _content.Children.Clear();
+            var load = ++_sectionLoad;
             await RunSafelyAsync(async () =>
             {
                 // All lookups are reloaded because the driver picker needs the current drivers
@@ -399,6 +408,7 @@ namespace TransportMauiApp
                     driverPicker.SelectedItem = _drivers.FirstOrDefault(driver => driver.DriverId == selected.DriverId);
                 };
 
+                if (load != _sectionLoad) return;
                 _content.Children.Add(CreateSectionTitle("Транспорт", recordsCount));
                 _content.Children.Add(list);
 
@@ -491,6 +501,7 @@ namespace TransportMauiApp
         private async Task LoadRoutesSectionAsync()
         {
             _content.Children.Clear();
+            var load = ++_sectionLoad;
             await RunSafelyAsync(async () =>
             {
                 _routes = (await _database.GetRoutesAsync()).ToList();
@@ -507,6 +518,7 @@ namespace TransportMauiApp
                     routeNameEntry.Text = selected?.RouteName;
                 };
 
+                if (load != _sectionLoad) return;
                 _content.Children.Add(CreateSectionTitle("Маршруты", recordsCount));
                 _content.Children.Add(list);
 
@@ -561,6 +573,7 @@ namespace TransportMauiApp
         private async Task LoadFlightsSectionAsync()
         {
             _content.Children.Clear();
+            var load = ++_sectionLoad;
             await RunSafelyAsync(async () =>
             {
                 // Both the transport and route pickers need fresh lookups, so all four lists are
@@ -584,6 +597,7 @@ namespace TransportMauiApp
                     routePicker.SelectedItem = _routes.FirstOrDefault(route => route.RouteId == selected.RouteId);
                 };
 
+                if (load != _sectionLoad) return;
                 _content.Children.Add(CreateSectionTitle("Рейсы", recordsCount));
                 _content.Children.Add(list);
 
@@ -637,6 +651,7 @@ namespace TransportMauiApp
         private async void ShowFlightInfoSection()
         {
             _content.Children.Clear();
+            var load = ++_sectionLoad;
             await RunSafelyAsync(async () =>
             {
                 await LoadLookupsAsync();
@@ -677,6 +692,7 @@ namespace TransportMauiApp
                     await RunSafelyAsync(async () => list.ItemsSource = await _database.GetFlightsByRouteAsync(route.RouteId));
                 };
 
+                if (load != _sectionLoad) return;
                 _content.Children.Add(CreateSectionTitle("Информация о рейсах", recordsCount));
                 _content.Children.Add(new Border
                 {

@@ -36,4 +36,16 @@ public class TransportTests
         Assert.Contains("Транспорт: 0 записей", Texts(page));
         Assert.Equal(1L, Sql("select count(*) from transport_flight where transport_id is null"));
     }
+
+    [Fact]
+    public async Task OpenedWhileTheDriversStillLoadItShowsAlone()
+    {
+        var page = await OpenSectionAsync("Водители");
+        Press(page, "Водители");
+        await PressAndSettleAsync(page, "Транспорт");
+        await WaitForFormAsync(page);
+
+        Assert.DoesNotContain(Texts(page), text => text.StartsWith("Водители: "));
+        Assert.Contains("Транспорт: 0 записей", Texts(page));
+    }
 }
