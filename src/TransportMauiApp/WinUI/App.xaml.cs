@@ -1,16 +1,6 @@
 #pragma warning disable CA1416
 namespace TransportMauiApp.WinUI;
 
-using System.CodeDom.Compiler;
-using Microsoft.UI.Xaml.Markup;
-using Microsoft.UI.Xaml.Data;
-using Microsoft.UI.Xaml.Controls;
-using Microsoft.UI.Xaml.Input;
-using Microsoft.UI.Xaml.Media;
-using Microsoft.UI.Xaml.Media.Animation;
-using Microsoft.UI.Xaml.Shapes;
-using Microsoft.UI.Xaml.Navigation;
-
 /// <summary>
 /// Provides application-specific behavior to supplement the default Application class.
 /// </summary>
@@ -20,7 +10,7 @@ public partial class App : MauiWinUIApplication
     /// Initializes the singleton instance of the Application object.  This is the first line of authored code
     /// executed, and as such is the logical equivalent of main() or WinMain().
     /// </summary>
-	public App()
+    public App()
     {
         // Loads the markup from App.xaml. It has to run before anything that App.xaml declares is
         // used.
@@ -31,5 +21,5 @@ public partial class App : MauiWinUIApplication
     /// The WinUI host hands startup to the shared MauiProgram, so every platform builds the app the
     /// same way.
     /// </summary>
-    protected override global::Microsoft.Maui.Hosting.MauiApp CreateMauiApp() => MauiProgram.CreateMauiApp();
+    protected override MauiApp CreateMauiApp() => MauiProgram.CreateMauiApp();
 }
