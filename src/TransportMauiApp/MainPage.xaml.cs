@@ -815,7 +815,7 @@ namespace TransportMauiApp
         /// </summary>
         private static CollectionView CreateCollectionView<T>(IEnumerable<T> items)
         {
-            var list = new CollectionView
+            return new CollectionView
             {
                 ItemsSource = items.ToList(),
                 SelectionMode = SelectionMode.Single,
@@ -844,7 +844,6 @@ namespace TransportMauiApp
                     };
                 })
             };
-            return list;
         }
 
         /// <summary>
